@@ -160,22 +160,31 @@ namespace Skupine_Web_Part.SkupineWP
             return global::System.Web.UI.DataBinder.Eval(this.Page.GetDataItem(), expression, format);
         }
         
+        [Personalizable(PersonalizationScope.Shared)]
         public string LdapQuery { get; set; }
 
+        [Personalizable(PersonalizationScope.Shared)]
         public string Opcije { get; set; }
 
+        [Personalizable(PersonalizationScope.Shared)]
         public string Ou { get; set; }
 
+        [Personalizable(PersonalizationScope.Shared)]
         public bool ShowErrors { get; set; }
 
+        [Personalizable(PersonalizationScope.Shared)]
         public bool UseCustomCssFile { get; set; }
 
+        [Personalizable(PersonalizationScope.Shared)]
         public string CustomCssFileUrl { get; set; }
 
+        [Personalizable(PersonalizationScope.Shared)]
         public bool DisplayUserDetails { get; set; }
 
+        [Personalizable(PersonalizationScope.Shared)]
         public bool DisplayLyncStatus { get; set; }
 
+        [Personalizable(PersonalizationScope.Shared)]
         public string DisplayLyncStatusAttribute { get; set; }
 
         private string _errors = "";
