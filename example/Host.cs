@@ -8,7 +8,6 @@ namespace Example
     using System.Web;
     using System.Web.Hosting;
     using System.Web.UI;
-    using System.Web.UI.WebControls;
     using System.Web.UI.WebControls.WebParts;
     using HarmonyLib;
     using Skupine_Web_Part.SkupineWP;
