@@ -251,10 +251,9 @@ namespace Skupine_Web_Part.SkupineWP
                                 // Directory calls run as the application pool identity rather than
                                 // the browsing user, so read rights depend on that account.
                                 using (HostingEnvironment.Impersonate())
+                                using (var principalContext = new PrincipalContext(ContextType.Domain, LdapQuery, Ou))
                                 {
-                                    var principalContext = new PrincipalContext(ContextType.Domain, LdapQuery, Ou);
                                     DisplayGroupsFromOu(principalContext, TreeView1, LdapQuery);
-                                    principalContext.Dispose();
                                 }
                             }
                             catch (Exception ex)
@@ -271,10 +270,9 @@ namespace Skupine_Web_Part.SkupineWP
                             try
                             {
                                 using (HostingEnvironment.Impersonate())
+                                using (var principalContext = new PrincipalContext(ContextType.Domain, LdapQuery))
                                 {
-                                    var principalContext = new PrincipalContext(ContextType.Domain, LdapQuery);
                                     DisplayGroupsFromOu(principalContext, TreeView1, LdapQuery);
-                                    principalContext.Dispose();
                                 }
                             }
                             catch (Exception ex)
@@ -758,9 +756,8 @@ namespace Skupine_Web_Part.SkupineWP
         private void GetGroupMembersFromSpecificOu(string groupName, TreeNode treeNode, string siteUrl, string ldapQuery)
         {
             using (HostingEnvironment.Impersonate())
+            using (var principalContext = new PrincipalContext(ContextType.Domain, ldapQuery))
             {
-                var principalContext = new PrincipalContext(ContextType.Domain, ldapQuery);
-
                 var domainGroup = GroupPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, groupName);
 
                 if (domainGroup != null)
@@ -792,7 +789,6 @@ namespace Skupine_Web_Part.SkupineWP
                         }
                     }
                     domainGroup.Dispose();
-                    principalContext.Dispose();
                 }
             }
         }
