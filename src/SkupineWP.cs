@@ -361,8 +361,7 @@ namespace Skupine_Web_Part.SkupineWP
 
         /// <summary>
         /// Returns the node text for a person: plain encoded name when presence is off, otherwise
-        /// presence markup. It returns an empty string if the lookup throws, so the node then has
-        /// no visible text.
+        /// presence markup. It falls back to the plain encoded name if the lookup throws.
         /// </summary>
         private string GetLyncStatusAttributeValue(PrincipalContext principalContext, string userSamAccountName, string userName, string userInfoUrl)
         {
@@ -417,6 +416,7 @@ namespace Skupine_Web_Part.SkupineWP
                 catch (Exception ex)
                 {
                     Logger.ToLog(ex);
+                    lyncStatusHtml = HttpUtility.HtmlEncode(userName);
                 }
             }
             else
