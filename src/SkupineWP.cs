@@ -521,6 +521,12 @@ namespace Skupine_Web_Part.SkupineWP
                     }
                 }
             }
+
+            // Population runs after Page_Load, so errors it collects are shown here.
+            if (!string.IsNullOrEmpty(_errors) && ShowErrors)
+            {
+                lblErrors.Text = String.Format("There were some errors displaying users and groups: <strong>{0}</strong>", HttpUtility.HtmlEncode(_errors));
+            }
         }
 
         /// <summary>
