@@ -238,7 +238,16 @@ namespace Skupine_Web_Part.SkupineWP
                     // null, leaves the tree empty with no error.
                     if (Opcije == "Display site users")
                     {
-                        DisplaySiteUsers(TreeView1, LdapQuery);
+                        try
+                        {
+                            DisplaySiteUsers(TreeView1, LdapQuery);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.ToLog(ex);
+                            _errors += ex.Message;
+                            Logger.ToLogEvent(ex, "Error");
+                        }
                     }
                     else if (Opcije == "Display users and groups from specific OU")
                     {

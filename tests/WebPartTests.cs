@@ -103,12 +103,13 @@ namespace Skupine_Web_Part.Tests
 
         /// <summary>Sets every setting through the tool pane and presses OK; the page then shows the web part.</summary>
         private static string Configure(string opcije = "Display site users", string ou = "", bool showErrors = false, bool useCustomCssFile = false,
-            string customCssFileUrl = "", bool displayUserDetails = false, bool displayLyncStatus = false, string displayLyncStatusAttribute = "UPN")
+            string customCssFileUrl = "", bool displayUserDetails = false, bool displayLyncStatus = false, string displayLyncStatusAttribute = "UPN",
+            string ldapQuery = "localhost:3890")
         {
             Func<bool, string> check = on => on ? "on" : null;
             return Post(OpenToolPane(), new NameValueCollection
             {
-                { Editor + "Opcije", opcije }, { Editor + "LdapQuery", "localhost:3890" }, { Editor + "Ou", ou },
+                { Editor + "Opcije", opcije }, { Editor + "LdapQuery", ldapQuery }, { Editor + "Ou", ou },
                 { Editor + "ShowErrors", check(showErrors) }, { Editor + "UseCustomCssFile", check(useCustomCssFile) },
                 { Editor + "CustomCssFileUrl", customCssFileUrl }, { Editor + "DisplayUserDetails", check(displayUserDetails) },
                 { Editor + "DisplayLyncStatus", check(displayLyncStatus) }, { Editor + "DisplayLyncStatusAttribute", displayLyncStatusAttribute },
@@ -266,6 +267,9 @@ namespace Skupine_Web_Part.Tests
             Assert.Contains("No Such Object", File.ReadAllText(log).Substring(logged));
 
             Assert.Equal("", ErrorLabel(Configure(OuView, "ou=Nowhere,dc=example,dc=local")));
+
+            // A site view whose directory can't be reached shows the error instead of failing the page.
+            Assert.StartsWith("There were some errors displaying users and groups: <strong>", ErrorLabel(Configure(showErrors: true, ldapQuery: "localhost:1")));
         }
 
         [Fact]
