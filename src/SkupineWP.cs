@@ -603,17 +603,17 @@ namespace Skupine_Web_Part.SkupineWP
                 try
                 {
                     //Get members of AD group
-                    var memberPricipals = domainGroup.GetMembers(false);
+                    var memberPrincipals = domainGroup.GetMembers(false);
 
 
-                    foreach (var memberPricipal in memberPricipals)
+                    foreach (var memberPrincipal in memberPrincipals)
                     {
                         // Any object class other than "user" is shown as an expandable group node.
-                        if (memberPricipal.StructuralObjectClass.ToLower() == "user")
+                        if (memberPrincipal.StructuralObjectClass.ToLower() == "user")
                         {
                             try
                             {
-                                var user = UserPrincipal.FindByIdentity(principalContext, memberPricipal.SamAccountName);
+                                var user = UserPrincipal.FindByIdentity(principalContext, memberPrincipal.SamAccountName);
 
                                 if (user != null)
                                 {
@@ -656,14 +656,14 @@ namespace Skupine_Web_Part.SkupineWP
                                 _errors += exxx.Message;
                                 // If the full user lookup fails, the node is built from the member
                                 // data already returned by GetMembers.
-                                CreateNewTreeNode(GetLyncStatusAttributeValue(principalContext, memberPricipal.SamAccountName, String.IsNullOrEmpty(memberPricipal.DisplayName) ? memberPricipal.Name : memberPricipal.DisplayName, ""), siteUrl + "/_layouts/images/ADGroupMembersWebPart/user.png",
+                                CreateNewTreeNode(GetLyncStatusAttributeValue(principalContext, memberPrincipal.SamAccountName, String.IsNullOrEmpty(memberPrincipal.DisplayName) ? memberPrincipal.Name : memberPrincipal.DisplayName, ""), siteUrl + "/_layouts/images/ADGroupMembersWebPart/user.png",
                                                         "",
-                                                        DisplayUserDetails, Guid.NewGuid() + ";user;" + memberPricipal.SamAccountName, DisplayUserDetails, treeNode, "", null);
+                                                        DisplayUserDetails, Guid.NewGuid() + ";user;" + memberPrincipal.SamAccountName, DisplayUserDetails, treeNode, "", null);
                             }
                         }
                         else
                         {
-                            CreateNewTreeNode(HttpUtility.HtmlEncode(memberPricipal.Name), siteUrl + "/_layouts/images/ADGroupMembersWebPart/Domaingroup.png", "", true, Guid.NewGuid() + ";SecurityGroup", true, treeNode, "", null);
+                            CreateNewTreeNode(HttpUtility.HtmlEncode(memberPrincipal.Name), siteUrl + "/_layouts/images/ADGroupMembersWebPart/Domaingroup.png", "", true, Guid.NewGuid() + ";SecurityGroup", true, treeNode, "", null);
                         }
                     }
                 }
@@ -777,17 +777,17 @@ namespace Skupine_Web_Part.SkupineWP
 
                 if (domainGroup != null)
                 {
-                    var memberPricipals = domainGroup.GetMembers(false);
-                    foreach (var memberPricipal in memberPricipals)
+                    var memberPrincipals = domainGroup.GetMembers(false);
+                    foreach (var memberPrincipal in memberPrincipals)
                     {
-                        if (memberPricipal.StructuralObjectClass.ToLower() == "user")
+                        if (memberPrincipal.StructuralObjectClass.ToLower() == "user")
                         {
-                            var user = UserPrincipal.FindByIdentity(principalContext, memberPricipal.SamAccountName);
+                            var user = UserPrincipal.FindByIdentity(principalContext, memberPrincipal.SamAccountName);
                             if (user != null)
                             {
                                 CreateNewTreeNode(GetLyncStatusAttributeValue(principalContext, user.SamAccountName, String.IsNullOrEmpty(user.DisplayName) ? user.Name : user.DisplayName, ""),
                                                     siteUrl + "/_layouts/images/ADGroupMembersWebPart/user.png", "",
-                                                    DisplayUserDetails, Guid.NewGuid() + ";user;" + memberPricipal.SamAccountName, DisplayUserDetails,
+                                                    DisplayUserDetails, Guid.NewGuid() + ";user;" + memberPrincipal.SamAccountName, DisplayUserDetails,
                                                     treeNode, "", null);
 
                                 user.Dispose();
@@ -798,7 +798,7 @@ namespace Skupine_Web_Part.SkupineWP
                         {
                             // Non-user members become expandable SecurityGroup nodes and are
                             // resolved again by this method when they are opened.
-                            CreateNewTreeNode(HttpUtility.HtmlEncode(memberPricipal.Name), siteUrl + "/_layouts/images/ADGroupMembersWebPart/Domaingroup.png",
+                            CreateNewTreeNode(HttpUtility.HtmlEncode(memberPrincipal.Name), siteUrl + "/_layouts/images/ADGroupMembersWebPart/Domaingroup.png",
                                                 "",
                                                 true, Guid.NewGuid() + ";SecurityGroup", true, treeNode, "", null);
                         }
