@@ -678,10 +678,10 @@ namespace Skupine_Web_Part.SkupineWP
         }
 
         /// <summary>
-        /// Creates a node and appends it under parenTreeNode, or as a root of treeView when the
+        /// Creates a node and appends it under parentTreeNode, or as a root of treeView when the
         /// parent is null, so one of the two must be non-null.
         /// </summary>
-        private void CreateNewTreeNode(string name, string imageUrl, string navigateUrl, bool populateOnDemand, string value, bool expand, TreeNode parenTreeNode, string target, TreeView treeView)
+        private void CreateNewTreeNode(string name, string imageUrl, string navigateUrl, bool populateOnDemand, string value, bool expand, TreeNode parentTreeNode, string target, TreeView treeView)
         {
             var node = new TreeNode
                 {
@@ -700,13 +700,13 @@ namespace Skupine_Web_Part.SkupineWP
                 node.SelectAction = TreeNodeSelectAction.Expand;
             }
 
-            if (parenTreeNode == null)
+            if (parentTreeNode == null)
             {
                 treeView.Nodes.Add(node);
             }
             else
             {
-                parenTreeNode.ChildNodes.Add(node);
+                parentTreeNode.ChildNodes.Add(node);
             }
         }
 
