@@ -314,8 +314,7 @@ namespace Skupine_Web_Part.SkupineWP
             var web = SPContext.Current.Web;
             var site = SPContext.Current.Site;
             var siteUrl = site.Url;
-            var siteUserLists = site.RootWeb.SiteUserInfoList;
-            var siteUserListId = siteUserLists.ID;
+            var siteUserListId = site.RootWeb.SiteUserInfoList.ID;
             var groups = web.Groups;
             var users = web.Users;
 
