@@ -44,7 +44,7 @@ namespace Skupine_Web_Part.Tests
     /// <summary>Drives the page as a browser would: GETs it and posts its form back.</summary>
     public class WebPartTests : IClassFixture<Host>
     {
-        private const string Url = "http://127.0.0.1:8080/Default.aspx";
+        private const string Url = Site + "/Default.aspx";
         private const string Site = "http://127.0.0.1:8080";
         private const string Editor = "SkupineWP1_editorPart$";
         private const string OuView = "Display users and groups from specific OU";
